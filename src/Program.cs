@@ -49,7 +49,9 @@ internal static class Program
         if (oneShot)
         {
             WriteSnapshot(reader.Poll());
-            return 0;
+            // With "--serve" as well, the one snapshot is followed by the loop.
+            if (!serve)
+                return 0;
         }
 
         string? line;
