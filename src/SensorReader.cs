@@ -50,9 +50,13 @@ internal sealed class SensorReader : IDisposable
         foreach (var hardware in _computer.Hardware)
             ScanHardware(hardware, ref cpuTemp, ref gpuTemp, ref gpuLoad);
 
+        var ok = cpuTemp is not null || gpuTemp is not null;
         return new SensorSnapshot
         {
-            Ok = cpuTemp is not null || gpuTemp is not null,
+            Ok = ok,
+            // Every reply with ok false names its cause, so the caller parses one failure format.
+            Error = ok ? null : "no_temperature",
+            Message = ok ? null : "No CPU or GPU temperature sensor could be read.",
             CpuTemp = Round(cpuTemp),
             GpuTemp = Round(gpuTemp),
             GpuUsage = Round(gpuLoad)

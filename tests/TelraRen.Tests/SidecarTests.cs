@@ -129,7 +129,7 @@ public sealed class SidecarTests : IDisposable
                                            { "type": "Load", "name": "D3D 3D", "value": 30 }] }]
             """, "", "--once");
 
-        Assert.Equal(["""{"ok":false,"gpu_usage":30}"""], lines);
+        Assert.Equal(["""{"ok":false,"error":"no_temperature","message":"No CPU or GPU temperature sensor could be read.","gpu_usage":30}"""], lines);
     }
 
     /// <summary>Writes the device file, or deletes it when <paramref name="devices"/> is null.</summary>
