@@ -81,7 +81,7 @@ internal sealed class SensorReader : IDisposable
                     continue;
 
                 // Across all matching CPU and motherboard sensors, the hottest valid reading wins.
-                cpuTemp = Max(cpuTemp, sensor.Value.Value);
+                cpuTemp = MaxTemp(cpuTemp, sensor.Value.Value);
             }
         }
 
@@ -102,9 +102,9 @@ internal sealed class SensorReader : IDisposable
                     // fallback when no core sensor exists.
                     if (name.Contains("Core", StringComparison.OrdinalIgnoreCase) ||
                         name.Contains("GPU Core", StringComparison.OrdinalIgnoreCase))
-                        coreTemp = Max(coreTemp, sensor.Value.Value);
+                        coreTemp = MaxTemp(coreTemp, sensor.Value.Value);
                     else
-                        anyTemp = Max(anyTemp, sensor.Value.Value);
+                        anyTemp = MaxTemp(anyTemp, sensor.Value.Value);
                 }
                 else if (sensor.SensorType == SensorType.Load && sensor.Value is not null)
                 {
@@ -123,7 +123,7 @@ internal sealed class SensorReader : IDisposable
             var load = coreLoad ?? anyLoad;
             // With several GPUs, the highest temperature and the highest load are reported,
             // possibly from different cards.
-            if (temp is not null) gpuTemp = Max(gpuTemp, temp.Value);
+            if (temp is not null) gpuTemp = MaxTemp(gpuTemp, temp.Value);
             if (load is not null) gpuLoad = MaxLoad(gpuLoad, load.Value);
         }
 
@@ -140,7 +140,7 @@ internal sealed class SensorReader : IDisposable
         return CpuTempName.IsMatch(name);
     }
 
-    private static double? Max(double? current, double value)
+    private static double? MaxTemp(double? current, double value)
     {
         // Readings below 0 or at 120 and above are dropped as invalid and leave the current
         // maximum unchanged.
